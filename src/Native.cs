@@ -64,4 +64,20 @@ static class Native {
         keybd_event(0x11, 0, 0x0002, IntPtr.Zero);
     }
 }
+
+/// <summary>
+/// Win32 CHARFORMAT2W (rich edit belgi formati).
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+struct CHARFORMAT2 {
+    public int cbSize;
+    public uint dwMask, dwEffects;
+    public int yHeight, yOffset, crTextColor;
+    public byte bCharSet, bPitchAndFamily;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szFaceName;
+    public short wWeight, sSpacing;
+    public int crBackColor, lcid, dwReserved;
+    public short sStyle, wKerning;
+    public byte bUnderlineType, bAnimation, bRevAuthor, bUnderlineColor;
+}
 }
