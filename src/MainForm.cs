@@ -12,7 +12,7 @@ using System.Windows.Forms;
 namespace Imlo {
 // Asosiy oyna: muharrir, rejimlar, holat tasmasi, ro'yxat, tugmalar, tray va tezkor tugma
 class MainForm : Form {
-    const int HotkeyId = 1;
+    internal const int HotkeyId = 1;
     internal readonly AppSettings settings;
     internal readonly Api api;
     internal readonly Editor editor = new Editor();
@@ -326,7 +326,7 @@ class MainForm : Form {
         return sb.ToString();
     }
 
-    void Ignore() {
+    internal void Ignore() {
         var it = Selected;
         if (it == null) return;
         settings.Ignored.Add(it.Key);
@@ -334,7 +334,7 @@ class MainForm : Form {
         Show(Filter(items), itemsText, words);
     }
 
-    void AddToDictionary() {
+    internal void AddToDictionary() {
         var it = Selected;
         if (it == null || it.Cat != "spelling") return;
         if (!settings.Dictionary.Contains(it.Text)) settings.Dictionary.Add(it.Text);
