@@ -14,6 +14,7 @@ static class Ui {
     static Ui() {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "imlo-tests-" + Guid.NewGuid().ToString("N")));
         Server = LocalServer.Start();
+        AppDomain.CurrentDomain.DomainUnload += (o, e) => LocalServer.Stop();
         var ready = new ManualResetEventSlim();
         SynchronizationContext loop = null;
         // The thread must not touch this class's fields while the static constructor waits for it.
