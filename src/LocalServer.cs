@@ -83,8 +83,9 @@ namespace Imlo
         public static void Stop()
         {
             try { if (proc != null && !proc.HasExited) proc.Kill(); } catch { }
-            // Url is left as it was.
+            // Url is cleared, so the next Start launches a new server.
             proc = null;
+            Url = null;
         }
     }
 }

@@ -11,6 +11,8 @@ public class ServerTests {
     public async Task LocalServerAnswersInfo() {
         Assert.NotNull(Ui.Server);
         Assert.Equal(20000, Api.Int(await new Api(Ui.Server).Call("info", null), "max_text"));
+        LocalServer.Stop();
+        Assert.Equal(20000, Api.Int(await new Api(LocalServer.Start()).Call("info", null), "max_text"));
     }
 
     [Fact]

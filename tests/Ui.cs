@@ -8,12 +8,13 @@ namespace Imlo.Tests {
 // One STA thread with a WinForms message loop, as the program runs its window; settings in a
 // folder of their own; the stand-in server started by LocalServer, as the program starts it.
 static class Ui {
-    public static readonly string Server;
+    // The address of the running stand-in server; a test may restart it.
+    public static string Server { get { return LocalServer.Url; } }
     static readonly SynchronizationContext context;
 
     static Ui() {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "imlo-tests-" + Guid.NewGuid().ToString("N")));
-        Server = LocalServer.Start();
+        LocalServer.Start();
         AppDomain.CurrentDomain.DomainUnload += (o, e) => LocalServer.Stop();
         var ready = new ManualResetEventSlim();
         SynchronizationContext loop = null;
