@@ -113,8 +113,8 @@ class HealthStrip : Control
         var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
         g.Clear(BackColor);
         // The bar is capped at S(300) and leaves S(230) to its right for the score number and
-        // label.
-        float barH = Theme.S(10), score = Math.Min(Theme.S(300), Width - Theme.S(230)),
+        // label; a narrower strip has no bar.
+        float barH = Theme.S(10), score = Math.Max(0, Math.Min(Theme.S(300), Width - Theme.S(230))),
               y = (Height - barH) / 2f;
         var track = new RectangleF(0, y, score, barH);
         using (var p = Theme.Round(track, barH / 2f))

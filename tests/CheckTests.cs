@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Imlo.Tests {
@@ -35,6 +37,10 @@ public class CheckTests {
             Assert.Equal("Men maktabga bordim, «kitob» oʻqidi.", form.editor.Text);
             Assert.Empty(form.items);
             Assert.Equal(100, form.health.Score);
+            form.health.Dock = DockStyle.None;
+            form.health.Width = Theme.S(230) - 1;
+            using (var bmp = new Bitmap(form.health.Width, form.health.Height))
+                form.health.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
         });
     }
 
