@@ -125,7 +125,7 @@ class HealthStrip : Control
             float x = 0, w;
             // Clipping to the rounded track lets segments be plain rectangles yet keep rounded
             // ends.
-            g.SetClip(Theme.Round(track, barH / 2f));
+            using (var clip = Theme.Round(track, barH / 2f)) g.SetClip(clip);
             foreach (var kv in Parts)
             {
                 // Width is proportional to weight. With OkPart 1, one part of 1 and a 300 px bar:

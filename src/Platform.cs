@@ -209,7 +209,8 @@ namespace Imlo
             if (Accent != Color.Empty)
             {
                 // Clipping to the rounded pane makes the strip follow the top corners.
-                g.SetClip(Theme.Round(new RectangleF(0, 0, Width - 1, Height - tabH), Radius));
+                using (System.Drawing.Drawing2D.GraphicsPath clip = Theme.Round(new RectangleF(0, 0, Width - 1, Height - tabH), Radius))
+                    g.SetClip(clip);
                 using (SolidBrush sb = new SolidBrush(Accent))
                     g.FillRectangle(sb, 0, 0, Width, tabH);   // yuqori chetdagi rangli chiziq
                 g.ResetClip();
