@@ -41,9 +41,9 @@ class Rtf {
     }
 
     /// <summary>
-    /// Spacing is in twips, so 4 pt gives \sa80.
+    /// Spacing is in twips, so 4 pt gives \sa80. The header's line spacing and tab stop stay.
     /// </summary>
-    public Rtf Par(float spaceAfter = 4f) { sb.Append("\\par\\pard\\sa").Append((int)(spaceAfter * 20)).Append(' '); return this; }
+    public Rtf Par(float spaceAfter = 4f) { sb.Append("\\par\\sa").Append((int)(spaceAfter * 20)).Append(' '); return this; }
     public Rtf Tab() { sb.Append("\\tab "); return this; }
 
     public override string ToString() {
