@@ -11,7 +11,7 @@ namespace Imlo {
 // Sozlamalar, lug'at va e'tiborsiz ro'yxati — settings.ini/lugat.txt/etiborsiz.txt fayllari
 class AppSettings {
     public const string DefaultServer = "https://spellcheck.example/imlo/";
-    public string Server = "https://spellcheck.example/imlo/";
+    public string Server = DefaultServer;
     public string Apos = "auto";
     public bool Quotes = true;
     public string AutoScript = "off";

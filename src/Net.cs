@@ -65,7 +65,7 @@ namespace Imlo
         /// <summary>
         /// Falls back to the built-in address when NormalizeServer gives null.
         /// </summary>
-        public Api(string baseUrl) { BaseUrl = AppSettings.NormalizeServer(baseUrl) ?? "https://spellcheck.example/imlo/"; }
+        public Api(string baseUrl) { BaseUrl = AppSettings.NormalizeServer(baseUrl) ?? AppSettings.DefaultServer; }
 
         /// <summary>
         /// Lifts the serializer's default length limit so that long issue lists are not rejected.
@@ -122,7 +122,7 @@ namespace Imlo
         static Dictionary<string, object> Send(HttpWebRequest req, byte[] data)
         {
             req.Method = data == null ? "GET" : "POST";
-            req.UserAgent = "Imlo-Windows/1.0";
+            req.UserAgent = "Imlo-Windows/" + Program.Version;
             req.Timeout = TimeoutMs;
             req.ReadWriteTimeout = TimeoutMs;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
