@@ -78,8 +78,8 @@ class AppSettings {
                 else if (k == "live") s.LiveMonitor = (v == "1");
                 else if (k == "trayhint") s.TrayHintShown = (v == "1");
             }
-        string[] hosts = ReadLines(DictFile, out s.dictLoaded);
-        if (hosts != null) s.Dictionary = CleanWords(hosts);
+        string[] words = ReadLines(DictFile, out s.dictLoaded);
+        if (words != null) s.Dictionary = CleanWords(words);
         string[] ign = ReadLines(IgnoreFile, out s.ignoreLoaded);
         if (ign != null)
             s.Ignored = new HashSet<string>(ign.Where(x => x.Length > 0).Select(x => Unescape(x)));

@@ -114,9 +114,9 @@ class HealthStrip : Control
         g.Clear(BackColor);
         // The bar is capped at S(300) and leaves S(230) to its right for the score number and
         // label; a narrower strip has no bar.
-        float barH = Theme.S(10), score = Math.Max(0, Math.Min(Theme.S(300), Width - Theme.S(230))),
+        float barH = Theme.S(10), barW = Math.Max(0, Math.Min(Theme.S(300), Width - Theme.S(230))),
               y = (Height - barH) / 2f;
-        var track = new RectangleF(0, y, score, barH);
+        var track = new RectangleF(0, y, barW, barH);
         using (var p = Theme.Round(track, barH / 2f))
             using (var b = new SolidBrush(Theme.Soft)) g.FillPath(b, p);
         double total = OkPart; foreach (var kv in Parts) total += kv.Value;
@@ -130,21 +130,21 @@ class HealthStrip : Control
             {
                 // Width is proportional to weight. With OkPart 1, one part of 1 and a 300 px bar:
                 // 2 total, so 150 px coloured and 150 px gradient.
-                w = (float)(kv.Value / total * score);
+                w = (float)(kv.Value / total * barW);
                 // Each segment is shortened by S(2) so adjacent categories stay visually separate.
                 using (var b = new SolidBrush(Theme.Category(kv.Key))) g.FillRectangle(b, x, y, Math.Max(0, w - Theme.S(2)), barH);
                 x += w;
             }
             // қолган қисми ишончли жой
-            using (var b = new LinearGradientBrush(new RectangleF(x, y, score - x + 1, barH),
-                Theme.Teal, Color.FromArgb(52, 211, 153), 0f)) g.FillRectangle(b, x, y, score - x, barH);
+            using (var b = new LinearGradientBrush(new RectangleF(x, y, barW - x + 1, barH),
+                Theme.Teal, Color.FromArgb(52, 211, 153), 0f)) g.FillRectangle(b, x, y, barW - x, barH);
             g.ResetClip();
         }
         var num = Score >= 0 ? Score.ToString() : "—";
         var ns = TextRenderer.MeasureText(num, Theme.Score);
-        TextRenderer.DrawText(g, num, Theme.Score, new Point((int)score + Theme.S(12), (Height - ns.Height) / 2), Theme.Ink);
+        TextRenderer.DrawText(g, num, Theme.Score, new Point((int)barW + Theme.S(12), (Height - ns.Height) / 2), Theme.Ink);
         var ls = TextRenderer.MeasureText(Label, Theme.Ui);
-        TextRenderer.DrawText(g, Label, Theme.Ui, new Point((int)score + Theme.S(16) + ns.Width, (Height - ls.Height) / 2 + Theme.S(2)), Theme.Muted);
+        TextRenderer.DrawText(g, Label, Theme.Ui, new Point((int)barW + Theme.S(16) + ns.Width, (Height - ls.Height) / 2 + Theme.S(2)), Theme.Muted);
     }
 }
 

@@ -168,11 +168,11 @@ namespace Imlo
                 throw new ApiException(NoConnection);
             }
 
-            Dictionary<string, object> r1 = TryParse(text);
-            if (r1 == null) throw new ApiException("Server javobini oʻqib boʻlmadi");
+            Dictionary<string, object> reply = TryParse(text);
+            if (reply == null) throw new ApiException("Server javobini oʻqib boʻlmadi");
             // A successful HTTP status whose body has an "error" key still fails, with Status 0.
-            if (r1.ContainsKey("error")) throw new ApiException(Convert.ToString(r1["error"]));
-            return r1;
+            if (reply.ContainsKey("error")) throw new ApiException(Convert.ToString(reply["error"]));
+            return reply;
         }
 
         /// HTTP holat kodi boʻyicha foydalanuvchiga tushunarli xabar — texnik kod ham koʻrinadi.
