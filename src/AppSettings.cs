@@ -47,10 +47,7 @@ class AppSettings {
     }
 
     static string Dir {
-        get {
-            string basedir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return Path.Combine(basedir, "Imlo");
-        }
+        get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Imlo"); }
     }
     static string Ini { get { return Path.Combine(Dir, "settings.ini"); } }
     static string DictFile { get { return Path.Combine(Dir, "lugat.txt"); } }
@@ -129,31 +126,29 @@ class AppSettings {
     public void Save() {
         // If the folder cannot be created, nothing is saved.
         try { Directory.CreateDirectory(Dir); } catch { return; }
-        {
-            if (iniLoaded) {
-                var ini = new[] {
-                    "server=" + Server, "apos=" + Apos, "quotes=" + (Quotes ? 1 : 0),
-                    "tray=" + (StayInTray ? 1 : 0), "trayhint=" + (TrayHintShown ? 1 : 0),
-                    "autocorrect=" + (AutoCorrect ? 1 : 0), "autoscript=" + AutoScript,
-                    "ontop=" + (AlwaysOnTop ? 1 : 0), "live=" + (LiveMonitor ? 1 : 0) };
-                WriteAtomic(Ini, ini);
-            }
-            // Words already on disk are merged in first and come before the ones in memory.
-            // Duplicates are dropped.
-            if (!dictLoaded) {
-                string[] cur = ReadLines(DictFile, out dictLoaded);
-                if (dictLoaded && cur != null) Dictionary = CleanWords(cur.Concat(Dictionary));
-            }
-            if (dictLoaded) WriteAtomic(DictFile, CleanWords(Dictionary));
-            // If the file is still unreadable it is left untouched. When it is written, at most
-            // 1500 entries are kept, so with 1600 the first 100 in set order are dropped.
-            if (!ignoreLoaded) {
-                string[] cur = ReadLines(IgnoreFile, out ignoreLoaded);
-                if (ignoreLoaded && cur != null) foreach (var x in cur) if (x.Length > 0) Ignored.Add(Unescape(x));
-            }
-            // saqlash payti fayl o'qilmagan bo'lsa — mavjudni bosib yubormaslik uchun
-            if (ignoreLoaded) WriteAtomic(IgnoreFile, Ignored.Skip(Math.Max(0, Ignored.Count - 1500)).Select(Escape).ToList());
+        if (iniLoaded) {
+            var ini = new[] {
+                "server=" + Server, "apos=" + Apos, "quotes=" + (Quotes ? 1 : 0),
+                "tray=" + (StayInTray ? 1 : 0), "trayhint=" + (TrayHintShown ? 1 : 0),
+                "autocorrect=" + (AutoCorrect ? 1 : 0), "autoscript=" + AutoScript,
+                "ontop=" + (AlwaysOnTop ? 1 : 0), "live=" + (LiveMonitor ? 1 : 0) };
+            WriteAtomic(Ini, ini);
         }
+        // Words already on disk are merged in first and come before the ones in memory.
+        // Duplicates are dropped.
+        if (!dictLoaded) {
+            string[] cur = ReadLines(DictFile, out dictLoaded);
+            if (dictLoaded && cur != null) Dictionary = CleanWords(cur.Concat(Dictionary));
+        }
+        if (dictLoaded) WriteAtomic(DictFile, CleanWords(Dictionary));
+        // If the file is still unreadable it is left untouched. When it is written, at most
+        // 1500 entries are kept, so with 1600 the first 100 in set order are dropped.
+        if (!ignoreLoaded) {
+            string[] cur = ReadLines(IgnoreFile, out ignoreLoaded);
+            if (ignoreLoaded && cur != null) foreach (var x in cur) if (x.Length > 0) Ignored.Add(Unescape(x));
+        }
+        // saqlash payti fayl o'qilmagan bo'lsa — mavjudni bosib yubormaslik uchun
+        if (ignoreLoaded) WriteAtomic(IgnoreFile, Ignored.Skip(Math.Max(0, Ignored.Count - 1500)).Select(Escape).ToList());
     }
 
     // butun faylni bitta amalda almashtirish — yarim yozilgan fayl ko'rinmaydi
